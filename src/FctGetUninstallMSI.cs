@@ -27,7 +27,7 @@ namespace Module
         /// <param name="patternPublisher">Publisher to find.</param>
         /// <param name="patternDisplayVersion">Display Version to find.</param>
         /// <returns>A list which contains search results.</returns>
-        static List<ArrayMSI> GetUninstallMSI(string PatternDisplayName, string PatternPublisher, string PatternDisplayVersion)
+        internal static List<ArrayMSI> GetUninstallMSI(string PatternDisplayName, string PatternPublisher, string PatternDisplayVersion)
         {
             FctWriteLog.WriteLog("   o Get-UninstallMSI", "White", true);
 

@@ -40,7 +40,7 @@ namespace Module
 
 			try
 			{		
-				Regex SIDPattern = new Regex("S-1-5-21-\\d+-\\d+\\-\\d+\\-\\d+$");
+				Regex SIDPattern = new Regex("S-1-5-21-\\d+-\\d+\\-\\d+\\-\\d+$", RegexOptions.IgnoreCase);
 
 				using (RegistryKey profileListKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList", false))
 				{

@@ -239,7 +239,7 @@ namespace Module
                     })
                     {
                         p.Start();
-                        FctWriteLog.WriteLog(string.Format("     > Start Process        : {0}  (ID: {1})", p.ProcessName, p.Id));
+                        FctWriteLog.WriteLog(string.Format("     > Start Process        : {0}  (ID: {1})", Path.GetFileNameWithoutExtension(FileName), p.Id));
                         if (!NoWait)
                         {
                             if (string.IsNullOrEmpty(Detect))
