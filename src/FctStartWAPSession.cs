@@ -7,13 +7,14 @@ namespace WAP
     {
         internal static void StartWAPSession(string Action)
         {
-            if (string.IsNullOrEmpty(Action) || (Action.ToUpper() != "INSTALL" && Action.ToUpper() != "UNINSTALL"))
+            string ACTION = Action?.ToUpper();
+            if (ACTION != "INSTALL" && ACTION != "UNINSTALL")
             {
                 FctNewError.NewError("Start-WAPSession : Action property value must be INSTALL or UNINSTALL : '" + Action + "'", 502, "Reboot and try again", 1);
                 return;
             }
 
-            GlobaleVariables.ACTION = Action.ToUpper();
+            GlobaleVariables.ACTION = ACTION;
             GlobaleVariables.SoftwareInfos = Software.Infos.Properties["Name"].Value + "_" + Software.Infos.Properties["Version"].Value;
 
             FctWriteLog.WriteLog("   o Start-WAPSession", "White", true);
