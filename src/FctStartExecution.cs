@@ -239,6 +239,7 @@ namespace Module
                     })
                     {
                         p.Start();
+                        p.BeginOutputReadLine();
                         FctWriteLog.WriteLog(string.Format("     > Start Process        : {0}  (ID: {1})", Path.GetFileNameWithoutExtension(FileName), p.Id));
                         if (!NoWait)
                         {
@@ -423,8 +424,8 @@ namespace Module
                                     double Tempo = (DateTime.Now - dtTimeout).TotalMinutes;
                                     if (Tempo >= Timeout)
                                     {
-                                        FctExitProcess.ExitProcess(p.ProcessName);
-                                        FctNewError.NewError(string.Format("Start-Execution : Timeout exceeded ( {0} minutes ) - Stop process ( {1} )", Timeout, p.ProcessName), 734, "Reboot and try again", 2);
+                                        FctExitProcess.ExitProcess(Path.GetFileNameWithoutExtension(FileName));
+                                        FctNewError.NewError(string.Format("Start-Execution : Timeout exceeded ( {0} minutes ) - Stop process ( {1} )", Timeout, Path.GetFileNameWithoutExtension(FileName)), 734, "Reboot and try again", 2);
                                         return -1;
                                     }
 
@@ -432,7 +433,7 @@ namespace Module
                                     bool fileExist = System.IO.File.Exists(Detect);
                                     bool breakCondition = false;
 
-                                    if (fileExist)
+                                    if (fileExist && GlobaleVariables.ACTION == "INSTALL")
                                     {
                                         breakCondition = true;
                                     }
@@ -449,9 +450,9 @@ namespace Module
 
                                         Thread.Sleep(Wait * 1000);
 
-                                        FctExitProcess.ExitProcess(p.ProcessName);
+                                        FctExitProcess.ExitProcess(Path.GetFileNameWithoutExtension(FileName));
 
-                                        return -1;
+                                        return 0;
                                     }
                                 }
                             }

@@ -29,7 +29,7 @@ Start-WAPSession INSTALL
         [Fact]
         public void StartExecution_Exe_ReturnsItsExitCode()
         {
-            Script("setup.exe", "exit 0");
+            Script("setup.exe", "yes | head -n 100000"); // more output than a pipe holds
             Script("fail.exe", "exit 3");
             var run = Run($@"
 'R=' + (Start-Execution -Exe '{tmp}/set*.exe')
@@ -80,19 +80,32 @@ Start-Execution -Exe '{tmp}/setup.exe' -Context 'SOMEONE' | Out-Null; Code");
         }
 
         [Fact]
-        public void StartExecution_NoWaitAndDetect_ReturnWhileTheProgramRuns()
+        public void StartExecution_NoWait_ReturnsWhileTheProgramRuns()
         {
             File.Copy("/bin/sleep", Path.Combine(tmp, "wapnowait.exe"));
-            File.Copy("/bin/sleep", Path.Combine(tmp, "wapdetect.exe"));
-            File.WriteAllText(Path.Combine(tmp, "installed.flag"), "");
             var run = Run($@"
 'R=' + (Start-Execution -Exe '{tmp}/wapnowait.exe' -Arg 120 -NoWait)
-'R=' + (Start-Execution -Exe '{tmp}/wapdetect.exe' -Arg 120 -Detect '{tmp}/installed.flag' -Wait 1)
-'RUNNING=' + @(Get-Process -Name 'wapnowait.exe', 'wapdetect.exe').Count
-Get-Process -Name 'wapnowait.exe', 'wapdetect.exe' | Stop-Process");
+'RUNNING=' + @(Get-Process -Name 'wapnowait.exe').Count
+Get-Process -Name 'wapnowait.exe' | Stop-Process");
 
-            Assert.Equal("R=0 R=-1 RUNNING=2", Pwsh.Marks(run.Output));
-            Assert.Contains("> Detection : " + tmp + "/installed.flag", run.Output);
+            Assert.Equal("R=0 RUNNING=1", Pwsh.Marks(run.Output));
+        }
+
+        [Fact]
+        public void StartExecution_Detect_WaitsForTheFileToComeOrGo()
+        {
+            string flag = tmp + "/installed.flag";
+            Script("waplauncher.exe", "sleep 2; touch " + flag);
+            Script("wapremover.exe", "sleep 2; rm " + flag);
+            var run = Run($@"
+'R=' + (Start-Execution -Exe '{tmp}/waplauncher.exe' -Detect '{flag}' -Wait 0)
+Code
+Start-WAPSession UNINSTALL
+'R=' + (Start-Execution -Exe '{tmp}/wapremover.exe' -Detect '{flag}' -Wait 0)
+'GONE=' + !(Test-Path '{flag}')");
+
+            Assert.Equal("R=0 CODE=0 R=0 GONE=True", Pwsh.Marks(run.Output));
+            Assert.Contains("> Detection : " + flag, run.Output);
         }
 
         [Fact]
