@@ -64,11 +64,11 @@ namespace Module
 								}
 
 								string keyLocation = "HKLM:\\" + uninstallKeyPath + subKeyName;
-								string displayName = subKey.GetValue ("DisplayName") as string ?? null;
-								string publisher = subKey.GetValue ("Publisher") as string ?? null;
-								string displayVersion = subKey.GetValue ("DisplayVersion") as string ?? null;
-								string uninstallString = subKey.GetValue ("UninstallString") as string ?? null;
-								string installLocation = subKey.GetValue ("InstallLocation") as string ?? null;
+								string displayName = subKey.GetValue ("DisplayName") as string;
+								string publisher = subKey.GetValue ("Publisher") as string;
+								string displayVersion = subKey.GetValue ("DisplayVersion") as string;
+								string uninstallString = subKey.GetValue ("UninstallString") as string;
+								string installLocation = subKey.GetValue ("InstallLocation") as string;
 
 								if (string.IsNullOrEmpty (displayName) || string.IsNullOrEmpty (uninstallString))
 								{
@@ -106,7 +106,7 @@ namespace Module
 									}
 								}
 
-								if((uninstallString.IndexOf("msiexec.exe", StringComparison.OrdinalIgnoreCase)) != -1)
+								if (uninstallString.IndexOf("msiexec.exe", StringComparison.OrdinalIgnoreCase) != -1)
 								{
 									continue;
 								}
