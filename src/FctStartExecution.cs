@@ -223,7 +223,7 @@ namespace Module
                 if (Context == "CURRENTUSER")
                 {
                     FctWriteLog.WriteLog("     # Context              : " + Context + " (" + Fonctions.GetAccountName() + ")");
-                    DateTime dtTimeout = DateTime.Now;
+                    DateTime dtStart = DateTime.Now;
 
                     using (Process p = new Process
                     {
@@ -252,7 +252,7 @@ namespace Module
                                     Thread.Sleep(1000);
 
                                     // check the elapsed time against the timeout
-                                    double Tempo = (DateTime.Now - dtTimeout).TotalMinutes;
+                                    double Tempo = (DateTime.Now - dtStart).TotalMinutes;
                                     if (Tempo >= Timeout)
                                     {
                                         FctExitProcess.ExitProcess(p.ProcessName);
@@ -421,7 +421,7 @@ namespace Module
                                     Thread.Sleep(1000);
 
                                     // check the elapsed time against the timeout
-                                    double Tempo = (DateTime.Now - dtTimeout).TotalMinutes;
+                                    double Tempo = (DateTime.Now - dtStart).TotalMinutes;
                                     if (Tempo >= Timeout)
                                     {
                                         FctExitProcess.ExitProcess(Path.GetFileNameWithoutExtension(FileName));
