@@ -484,8 +484,7 @@ namespace Module
                         si.cb = Marshal.SizeOf(si);
                         si.lpDesktop = @"winsta0\default";
 
-                        bool success;
-                        success = ProcessHandler.CreateProcessAsUser(
+                        bool success = ProcessHandler.CreateProcessAsUser(
                                     userToken,
                                     FileName,
                                     string.Format("\"{0}\" {1}", FileName.Replace("\"", "\"\""), Arg),
