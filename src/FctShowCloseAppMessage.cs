@@ -35,11 +35,11 @@ namespace Module
                         attempt++;
                         FctWriteLog.WriteLog($"     >>>> App ({ProcessListJoin}) [Attempt {attempt}]", "White", true);
 
-                        List<ArrayProcessReader> Process = FctGetUserProcess.GetUserProcess(ProcessList);
+                        List<ArrayProcessReader> ArrayProcessReaders = FctGetUserProcess.GetUserProcess(ProcessList);
                         List<string> ListAllProcessVisible = new List<string>();
                         List<string> ListAllProcessNotVisible = new List<string>();
 
-                        foreach (ArrayProcessReader result in Process)
+                        foreach (ArrayProcessReader result in ArrayProcessReaders)
                         {
                             if (result.ProcessStatus == "RunningAndVisible")
                             {
